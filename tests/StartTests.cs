@@ -10,16 +10,11 @@ namespace EQEmu_Patcher.Tests
         [Fact]
         public void FolderWithoutUiFilesIsSkippedAndEmptyArgumentLogsNothing()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "patcher-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            try
+            using (GameCopy game = new GameCopy())
             {
-                Assert.Equal("UI patch: uifiles/default not found; skipped." + Environment.NewLine, GameCopy.RunMain(folder));
-                Assert.False(Directory.Exists(Path.Combine(folder, "gon-backup")));
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
+                Directory.Delete(Path.Combine(game.Folder, "uifiles"), true);
+                Assert.Equal("UI patch: uifiles/default not found; skipped." + Environment.NewLine, game.Run());
+                Assert.False(Directory.Exists(Path.Combine(game.Folder, "gon-backup")));
             }
 
             Assert.Equal("", GameCopy.RunMain(""));
