@@ -67,25 +67,25 @@ namespace EQEmu_Patcher
                 changed |= SetPageTabText(doc, "AAW_ClassPage", "Abilities");
                 changed |= SetPageTabText(doc, "AAW_SpecialPage", "Misc");
 
-                XmlElement root = FindByItem(doc, "AAWindow");
-                if (root != null)
+                XmlElement window = FindByItem(doc, "AAWindow");
+                if (window != null)
                 {
-                    changed |= RemovePieces(root, "AAW_PercentLabel");
-                    changed |= RemovePieces(root, "AAW_PercentCount");
-                    changed |= RemovePieces(root, "AAW_LessExpButton");
-                    changed |= RemovePieces(root, "AAW_MoreExpButton");
-                    changed |= RemovePieces(root, "AAW_ExpGauge");
-                    changed |= RemovePieces(root, "AAW_AssignedLabel");
-                    changed |= RemovePieces(root, "AAW_AssignedCount");
-                    changed |= RemovePieces(root, "AAW_TotalLabel");
-                    changed |= RemovePieces(root, "AAW_TotalCount");
+                    changed |= RemovePieces(window, "AAW_PercentLabel");
+                    changed |= RemovePieces(window, "AAW_PercentCount");
+                    changed |= RemovePieces(window, "AAW_LessExpButton");
+                    changed |= RemovePieces(window, "AAW_MoreExpButton");
+                    changed |= RemovePieces(window, "AAW_ExpGauge");
+                    changed |= RemovePieces(window, "AAW_AssignedLabel");
+                    changed |= RemovePieces(window, "AAW_AssignedCount");
+                    changed |= RemovePieces(window, "AAW_TotalLabel");
+                    changed |= RemovePieces(window, "AAW_TotalCount");
 
                     // The old logo definition and its piece are removed before the fragment is
                     // reinserted, so reruns do not duplicate them. As a result changed is true on
                     // every run where the fragment has elements, and the file is rewritten each
                     // time.
                     changed |= RemoveByItem(doc, "GON_AALogo");
-                    changed |= RemovePieces(root, "GON_AALogo");
+                    changed |= RemovePieces(window, "GON_AALogo");
 
                     XmlDocument fragment = LoadEmbeddedXml("gon_aa_fragment.xml");
                     XmlElement fragmentRoot = fragment.DocumentElement;
@@ -103,7 +103,7 @@ namespace EQEmu_Patcher
                         // The AAWindow element must be a direct child of the document element.
                         // Otherwise InsertBefore throws and the catch below leaves the file
                         // unwritten.
-                        doc.DocumentElement.InsertBefore(imported, root);
+                        doc.DocumentElement.InsertBefore(imported, window);
                         inserted = true;
                         changed = true;
                     }
@@ -113,7 +113,7 @@ namespace EQEmu_Patcher
                         // One piece named GON_AALogo is added, whatever item names the fragment's
                         // elements carry.
                         pieces.InnerText = "GON_AALogo";
-                        root.AppendChild(pieces);
+                        window.AppendChild(pieces);
                         changed = true;
                     }
                 }
