@@ -704,14 +704,14 @@ namespace EQEmu_Patcher
             {
                 XmlDocument doc = LoadXml(path);
                 XmlElement root = doc.DocumentElement;
-                XmlElement page = FindByItem(doc, "PlayerWindow");
+                XmlElement window = FindByItem(doc, "PlayerWindow");
                 // When either element is missing, nothing is logged and the file is left as is.
-                if (root != null && page != null)
+                if (root != null && window != null)
                 {
                     // The old label and piece are removed first so reruns keep exactly one. The
                     // label is then rebuilt and the file saved on every run.
                     RemoveByItem(doc, "GON_PlayerName");
-                    RemovePieces(page, "GON_PlayerName");
+                    RemovePieces(window, "GON_PlayerName");
 
                     XmlElement label = doc.CreateElement("Label");
                     label.SetAttribute("item", "GON_PlayerName");
@@ -736,10 +736,10 @@ namespace EQEmu_Patcher
 
                     // PlayerWindow must be a direct child of the document element for InsertBefore
                     // to succeed.
-                    root.InsertBefore(label, page);
+                    root.InsertBefore(label, window);
                     XmlElement pieces = doc.CreateElement("Pieces");
                     pieces.InnerText = "GON_PlayerName";
-                    page.AppendChild(pieces);
+                    window.AppendChild(pieces);
 
                     Backup(path, backupDir);
                     SaveXml(doc, path);
