@@ -557,10 +557,10 @@ namespace EQEmu_Patcher
         /// Removes every Pieces child whose trimmed text equals item exactly. Returns whether any
         /// were removed.
         /// </summary>
-        private static bool RemovePieces(XmlElement page, string item)
+        private static bool RemovePieces(XmlElement parent, string item)
         {
             List<XmlNode> children = new List<XmlNode>();
-            foreach (XmlNode child in page.ChildNodes)
+            foreach (XmlNode child in parent.ChildNodes)
             {
                 XmlElement element = child as XmlElement;
                 if (element != null && element.LocalName == "Pieces")
@@ -571,7 +571,7 @@ namespace EQEmu_Patcher
                 }
             }
             foreach (XmlNode child in children)
-                page.RemoveChild(child);
+                parent.RemoveChild(child);
             return children.Count > 0;
         }
 
