@@ -231,10 +231,9 @@ namespace EQEmu_Patcher
                     changed = true;
                 }
 
-                string fragmentText = LoadFragment();
                 XmlDocument fragment = new XmlDocument();
                 fragment.PreserveWhitespace = true;
-                fragment.LoadXml(fragmentText);
+                fragment.LoadXml(LoadFragment());
                 XmlElement fragmentRoot = fragment.DocumentElement;
                 if (fragmentRoot == null)
                     throw new InvalidOperationException("GONSL fragment has no root element.");
@@ -1028,8 +1027,7 @@ namespace EQEmu_Patcher
             if (doc == null || string.IsNullOrEmpty(item))
                 return null;
 
-            XmlNodeList nodes = doc.GetElementsByTagName("*");
-            foreach (XmlNode node in nodes)
+            foreach (XmlNode node in doc.GetElementsByTagName("*"))
             {
                 XmlElement element = node as XmlElement;
                 if (element != null && string.Equals(element.GetAttribute("item"), item, StringComparison.Ordinal))
